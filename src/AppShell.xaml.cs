@@ -1,0 +1,10 @@
+namespace RalvaNix
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}
