@@ -115,8 +115,8 @@ namespace RalvaNix
                 ApplyHeaderState();
                 await Microsoft.Maui.Controls.Application.Current.MainPage
                     .DisplayAlert("Logout", "You are logged out!", "OK");
-                // Reset to a fresh MainPage after logout
-                Microsoft.Maui.Controls.Application.Current.MainPage = new MainPage();
+                // Reset to a fresh shell, with a fresh MainPage, after logout
+                Microsoft.Maui.Controls.Application.Current.MainPage = new AppShell();
             }
         }
 
