@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using RalvaNix.Services;
 
 namespace RalvaNix
 {
@@ -78,7 +79,7 @@ namespace RalvaNix
                 LoadingSpinner.IsRunning = true;
 
                 using var client = new HttpClient();
-                var url = "https://api.partners-backend.example/api/PartnersAddress/GetallPartnersPincode";
+                var url = BackendAddress.Of("https://api.partners-backend.example/api/PartnersAddress/GetallPartnersPincode");
                 var response = await client.GetStringAsync(url);
 
                 var json = JsonDocument.Parse(response);

@@ -36,7 +36,7 @@ namespace RalvaNix
                 LoadingSpinner.IsRunning = true;
 
                 using var client = new HttpClient();
-                var url = "https://api.partners-backend.example/api/Partners/GetAllPartners";
+                var url = BackendAddress.Of("https://api.partners-backend.example/api/Partners/GetAllPartners");
                 var response = await client.GetStringAsync(url);
 
                 var result = JsonSerializer.Deserialize<ApiResponse>(response,

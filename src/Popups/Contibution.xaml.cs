@@ -1,11 +1,12 @@
 using CommunityToolkit.Maui.Views;
 using System.Text.Json;
+using RalvaNix.Services;
 
 namespace RalvaNix.Popups;
 
 public partial class Contibution : Popup
 {
-    private const string BaseUrl = "https://backend.example/api/User_Contribution";
+    private static string BaseUrl => BackendAddress.Of("https://backend.example/api/User_Contribution");
     private readonly HttpClient _httpClient = new();
 
     public Contibution()

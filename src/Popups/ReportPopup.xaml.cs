@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using CommunityToolkit.Maui.Views;
+using RalvaNix.Services;
 
 public partial class ReportPopup : Popup
 {
@@ -80,7 +81,7 @@ public partial class ReportPopup : Popup
                 formData.Add(imageContent, "ImageFile", _selectedFile.FileName);
             }
 
-            string url = "https://backend.example/api/Report/InsertReport";
+            string url = BackendAddress.Of("https://backend.example/api/Report/InsertReport");
             var response = await _http.PostAsync(url, formData);
 
             if (response.IsSuccessStatusCode)

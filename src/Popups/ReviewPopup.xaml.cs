@@ -8,6 +8,7 @@ using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
+using RalvaNix.Services;
 
 namespace RalvaNix.Popups
 {
@@ -74,7 +75,7 @@ namespace RalvaNix.Popups
             {
                 using HttpClient client = new();
 
-                string url = $"https://partner-backend.example/api/Partners/profile/{_partnerId}";
+                string url = BackendAddress.Of($"https://partner-backend.example/api/Partners/profile/{_partnerId}");
 
                 var response = await client.GetFromJsonAsync<PartnerProfileApiResponse>(url);
 
@@ -139,7 +140,7 @@ namespace RalvaNix.Popups
 
             var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            string api = "https://partner-backend.example/api/User_Contribution/NewContribution";
+            string api = BackendAddress.Of("https://partner-backend.example/api/User_Contribution/NewContribution");
 
             try
             {

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Maui.Storage;
 using System.Net.Http.Json;
+using RalvaNix.Services;
 
 namespace RalvaNix.Popups;
 
@@ -13,7 +14,7 @@ public partial class UserLogin : Popup
     private bool _existingUser;
 
     private int _partnerId;
-    private readonly string BaseUrl = "https://api-backend.example";
+    private readonly string BaseUrl = BackendAddress.Of("https://api-backend.example");
 
     public UserLogin(int partnerId)
     {
