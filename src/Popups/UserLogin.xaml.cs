@@ -236,6 +236,9 @@ public partial class UserLogin : Popup
         Preferences.Set("Phone", _phone);
         Preferences.Set("UserName", name);
         Preferences.Set("Location", location);
+        var (userId, _, _) = await GetExistingUserDetails();
+        if (userId > 0)
+            Preferences.Set("UserId", userId);
 
         await Shell.Current.DisplayAlert("Success", "Account Created Successfully!", "OK");
         
