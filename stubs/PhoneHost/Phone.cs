@@ -99,7 +99,8 @@ sealed class LoopTicker(UiLoop loop) : ITicker
     public void Stop() { _timer?.Dispose(); _timer = null; }
 }
 
-public sealed class ViewStandIn() : ViewHandler<IView, object>(new PropertyMapper<IView, ViewStandIn>())
+public sealed class ViewStandIn() : ViewHandler<IView, object>(new PropertyMapper<IView, ViewStandIn>(),
+    new CommandMapper<IView, ViewStandIn> { [nameof(IView.Focus)] = (_, _, request) => ((FocusRequest)request!).TrySetResult(true) })
 {
     protected override object CreatePlatformView() => new();
 }
