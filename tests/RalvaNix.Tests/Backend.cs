@@ -30,6 +30,15 @@ static class Backend
         return phone;
     }
 
+    /// <summary>Logs in through the open login popup with the OTP the backend sent.</summary>
+    public static string LogIn(Phone phone, string mobile)
+    {
+        phone.Do("type PhoneEntry " + mobile);
+        phone.Do("tap Send OTP");
+        phone.Do("type OtpEntry " + Otp(mobile));
+        return phone.Do("tap Verify OTP");
+    }
+
     /// <summary>What the backend printed; the OTP it stands in for an SMS with is among it.</summary>
     public static string Output()
     {
