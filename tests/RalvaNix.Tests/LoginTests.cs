@@ -10,10 +10,7 @@ public class LoginTests
     {
         using var phone = Backend.Phone(out _);
         phone.Do("tap ProfileIcon");
-        phone.Do("type PhoneEntry 9812345678");
-        Assert.Contains("OtpEntry", phone.Do("tap Send OTP"));
-        phone.Do("type OtpEntry " + Backend.Otp("9812345678"));
-        var screen = phone.Do("tap Verify OTP");
+        var screen = Backend.LogIn(phone, "9812345678");
 
         Assert.StartsWith("MainPage", screen);
         Assert.Contains("\"N\" (tap)", screen);
