@@ -60,49 +60,58 @@ public partial class UserLogin : Popup
         }
 
         // 1. Check User Existence & Active Status FIRST
-        var userUrl = $"{BaseUrl}/api/Users/GetUsers";
-        var userResponse = await _http.GetAsync(userUrl);
-
-        bool userFound = false;
-        bool userActive = true; // Default to true
-
-        if (userResponse.IsSuccessStatusCode)
+        try
         {
-            var userJson = await userResponse.Content.ReadAsStringAsync();
-            using var userDoc = JsonDocument.Parse(userJson);
-            var users = userDoc.RootElement.GetProperty("data");
+            var userUrl = $"{BaseUrl}/api/Users/GetUsers";
+            var userResponse = await _http.GetAsync(userUrl);
 
-            foreach (var u in users.EnumerateArray())
+            bool userFound = false;
+            bool userActive = true; // Default to true
+
+            if (userResponse.IsSuccessStatusCode)
             {
-                if (u.GetProperty("mobileNo").GetString() == _phone)
-                {
-                    userFound = true;
+                var userJson = await userResponse.Content.ReadAsStringAsync();
+                using var userDoc = JsonDocument.Parse(userJson);
+                var users = userDoc.RootElement.GetProperty("data");
 
-                    // Check if status is Inactive
-                    if (u.GetProperty("isStatus").GetString() == "Inactive")
+                foreach (var u in users.EnumerateArray())
+                {
+                    if (u.GetProperty("mobileNo").GetString() == _phone)
                     {
-                        userActive = false;
+                        userFound = true;
+
+                        // Check if status is Inactive
+                        if (u.GetProperty("isStatus").GetString() == "Inactive")
+                        {
+                            userActive = false;
+                        }
                     }
                 }
             }
+
+            // 🔥 2. VALIDATION: If user exists but is Inactive, STOP HERE
+            if (userFound && !userActive)
+            {
+                await Shell.Current.DisplayAlert("Blocked", "Invalid Status, contact admin", "OK");
+                return; // <--- Stops execution. OTP is NOT sent.
+            }
+
+            // 3. Set flags for next steps
+            _existingUser = userFound;
+
+            // 4. Hit OTP API (Only reaches here if user is valid/active or new)
+            var url = $"{BaseUrl}/api/Login/send-otp?countryCode=%2B91&mobileNo={_phone}";
+            var response = await _http.PostAsync(url, null);
+
+            if (!response.IsSuccessStatusCode)
+            {
+                await Shell.Current.DisplayAlert("Error", "Failed to send OTP", "OK");
+                return;
+            }
         }
-
-        // 🔥 2. VALIDATION: If user exists but is Inactive, STOP HERE
-        if (userFound && !userActive)
+        catch (Exception)
         {
-            await Shell.Current.DisplayAlert("Blocked", "Invalid Status, contact admin", "OK");
-            return; // <--- Stops execution. OTP is NOT sent.
-        }
-
-        // 3. Set flags for next steps
-        _existingUser = userFound;
-
-        // 4. Hit OTP API (Only reaches here if user is valid/active or new)
-        var url = $"{BaseUrl}/api/Login/send-otp?countryCode=%2B91&mobileNo={_phone}";
-        var response = await _http.PostAsync(url, null);
-
-        if (!response.IsSuccessStatusCode)
-        {
+            // Offline, or an answer that is not the expected JSON.
             await Shell.Current.DisplayAlert("Error", "Failed to send OTP", "OK");
             return;
         }
@@ -178,8 +187,17 @@ public partial class UserLogin : Popup
     location = ""
 
 };
-       var response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
-       new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
+       HttpResponseMessage response;
+       try
+       {
+           response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
+           new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
+       }
+       catch (Exception)
+       {
+           await Shell.Current.DisplayAlert("Error", "OTP Validation Failed", "OK");
+           return;
+       }
 
        
 
@@ -223,8 +241,17 @@ public partial class UserLogin : Popup
             location = location
         };
 
-        var response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
-            new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
+                new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
+        }
+        catch (Exception)
+        {
+            await Shell.Current.DisplayAlert("Error", "OTP Validation Failed", "OK");
+            return;
+        }
 
         if (!response.IsSuccessStatusCode)
         {

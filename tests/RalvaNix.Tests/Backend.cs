@@ -10,7 +10,7 @@ namespace RalvaNix.Tests;
 static class Backend
 {
     static readonly List<string> s_output = new();
-    static readonly Lazy<string> s_url = new(Start);
+    static readonly Lazy<string> s_url = new(() => Start(out _));
 
     public static string Url => s_url.Value;
 
@@ -48,7 +48,8 @@ static class Backend
     public static string Otp(string mobile) =>
         Regex.Matches(Output(), $@"OTP for \+91 {mobile}: (\d{{6}})").Last().Groups[1].Value;
 
-    static string Start()
+    /// <summary>Starts another backend stand-in, which a test may stop to take the app offline.</summary>
+    public static string Start(out Process backend)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -70,6 +71,7 @@ static class Backend
         AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
         if (!listening.Task.Wait(TimeSpan.FromSeconds(60)))
             throw new InvalidOperationException("The backend stand-in did not start:\n" + Output());
+        backend = process;
         return url;
     }
 }

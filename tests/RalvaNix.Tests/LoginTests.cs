@@ -70,6 +70,30 @@ public class LoginTests
         Assert.Equal("Pune", Preferences.Get("Location", ""));
     }
 
+    [Fact]
+    public void OfflineSignUpAndSendOtpShowAnAlert()
+    {
+        using var phone = Backend.Phone(out _);
+        Environment.SetEnvironmentVariable("RALVANIX_API_URL", Backend.Start(out var backend));
+        phone.Do("tap ProfileIcon");
+        phone.Do("type PhoneEntry 9000000888");
+        phone.Do("tap Send OTP");
+        phone.Do("type OtpEntry " + Backend.Otp("9000000888"));
+        phone.Do("tap Verify OTP");
+        phone.Do("type NameEntry ravi");
+        phone.Do("type LocationEntry Pune");
+        backend.Kill();
+        backend.WaitForExit();
+        Assert.Contains("OTP Validation Failed", phone.Do("tap Submit"));
+        phone.Do("answer OK");
+
+        phone.Do("tap ✖");
+        phone.Do("tap ProfileIcon");
+        phone.Do("type PhoneEntry 9000000888");
+        Assert.Contains("Failed to send OTP", phone.Do("tap Send OTP"));
+        Assert.False(Preferences.ContainsKey("LoggedIn"));
+    }
+
     record UserList(List<User> Data);
     record User(int UserId, string UserName, string MobileNo, string Location, string IsStatus);
 }
