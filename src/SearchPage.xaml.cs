@@ -82,7 +82,7 @@ namespace RalvaNix
                 var url = BackendAddress.Of("https://api.partners-backend.example/api/PartnersAddress/GetallPartnersPincode");
                 var response = await client.GetStringAsync(url);
 
-                var json = JsonDocument.Parse(response);
+                using var json = JsonDocument.Parse(response);
                 // A missing "data" or "district" property throws and ends in the alert, leaving
                 // AllDistricts unchanged. Null or blank names are dropped. Distinct is
                 // case-sensitive.

@@ -113,7 +113,7 @@ public partial class Contibution : Popup
             new Label
             {
                 Text = username,
-                FontFamily = "Cambria",
+                FontFamily = "cambria",
                 FontSize = 17,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = Colors.Black
@@ -182,7 +182,7 @@ public partial class Contibution : Popup
                 Content = new Label
                 {
                     Text = review,
-                    FontFamily = "Cambria",
+                    FontFamily = "cambria",
                     FontSize = 14,
                     TextColor = Colors.Black
                 }

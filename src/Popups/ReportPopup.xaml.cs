@@ -58,7 +58,7 @@ public partial class ReportPopup : Popup
 
         try
         {
-            var formData = new MultipartFormDataContent();
+            using var formData = new MultipartFormDataContent();
             formData.Add(new StringContent(userId.ToString()), "userId");
             formData.Add(new StringContent(_partnerId.ToString()), "partnerId");
             formData.Add(new StringContent(TitleEntry.Text), "title");
