@@ -83,11 +83,11 @@ namespace RalvaNix.Popups
                 {
                     var data = response.data;
 
-                    reviewpopupname.Text = data.firstName ?? "";
+                    PartnerNameLabel.Text = data.firstName ?? "";
                     ProfileImage.Source = data.imageName;
 
                     // Either part may be empty, in which case the label still shows the comma.
-                    district.Text = data.area + ", " + data.district;                   
+                    LocationLabel.Text = data.area + ", " + data.district;                   
 
                 }
             }
