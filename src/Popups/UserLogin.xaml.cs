@@ -187,17 +187,8 @@ public partial class UserLogin : Popup
     location = ""
 
 };
-       HttpResponseMessage response;
-       try
-       {
-           response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
-           new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
-       }
-       catch (Exception)
-       {
-           await Shell.Current.DisplayAlert("Error", "OTP Validation Failed", "OK");
-           return;
-       }
+       var response = await PostValidateOtp(payload);
+       if (response == null) return;
 
        
 
@@ -241,17 +232,8 @@ public partial class UserLogin : Popup
             location = location
         };
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
-                new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
-        }
-        catch (Exception)
-        {
-            await Shell.Current.DisplayAlert("Error", "OTP Validation Failed", "OK");
-            return;
-        }
+        var response = await PostValidateOtp(payload);
+        if (response == null) return;
 
         if (!response.IsSuccessStatusCode)
         {
@@ -270,6 +252,21 @@ public partial class UserLogin : Popup
         await Shell.Current.DisplayAlert("Success", "Account Created Successfully!", "OK");
         
         Close($"success|{_partnerId}");
+    }
+
+    // Offline or a failed send shows the alert and gives null.
+    private async Task<HttpResponseMessage?> PostValidateOtp(object payload)
+    {
+        try
+        {
+            return await _http.PostAsync($"{BaseUrl}/api/Login/validate-otp",
+                new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
+        }
+        catch (Exception)
+        {
+            await Shell.Current.DisplayAlert("Error", "OTP Validation Failed", "OK");
+            return null;
+        }
     }
 
     private void OnCloseClicked(object sender, EventArgs e)
